@@ -1,0 +1,9 @@
+namespace VaultConnector.Models
+{
+    public enum VaultAuthMethod
+    {
+        TLS,
+        UserPass,
+        ClientSecret
+    }
+}

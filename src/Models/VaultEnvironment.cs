@@ -1,0 +1,8 @@
+namespace VaultConnector.Models
+{
+    public enum VaultEnvironment
+    {
+        SynoTec,
+        DigitalOcean
+    }
+}

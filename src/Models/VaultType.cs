@@ -1,0 +1,8 @@
+namespace VaultConnector.Models
+{
+    public enum VaultType
+    {
+        HashiCorpVault,
+        AzureKeyVault
+    }
+}
