@@ -36,7 +36,7 @@ namespace VaultConnector.Connctions
                 // Verify availability of Vault and return address
                 GenerateHashiCorpVaultClient(VerifyHashiCorpVaultEnvironment(vaultEnvironment), vaultAuthMethod, username, password);
                 _lastTokenFetch = DateTime.UtcNow;
-                _vaultClient.V1.Auth.PerformImmediateLogin();
+                _vaultClient.V1.Auth.PerformImmediateLogin().GetAwaiter().GetResult();
                 // Set VaultClient initialized
                 _hasInitialized = true;
                 return this;
@@ -164,7 +164,6 @@ namespace VaultConnector.Connctions
                     break;
                 case VaultAuthMethod.UserPass:
                     string vaultauth_filepath = "C:\\CC\\vaultauth.json";
-                    string vaultauth_json = File.ReadAllText(path: vaultauth_filepath);
                     UserPassAuthMethodInfo? userpassmethod = null;
 
 
@@ -175,6 +174,7 @@ namespace VaultConnector.Connctions
                     else
                     {
                         // Only used if no user and password is supplied at initialization
+                        string vaultauth_json = File.ReadAllText(path: vaultauth_filepath);
                         var vaultauth_credentials = JsonConvert.DeserializeObject<VaulthAuthUserPass>(vaultauth_json);
                         userpassmethod = new UserPassAuthMethodInfo(username: vaultauth_credentials?.User, password: vaultauth_credentials?.Pass);
                     }
