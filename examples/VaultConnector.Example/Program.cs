@@ -2,6 +2,8 @@
 //   hashicorp ENV AUTH   e.g. "hashicorp SynoTec UserPass"; user and password from VAULT_USER and VAULT_PASS
 //                        when set, else the library reads its file. Commands, one a line from standard input:
 //                        get PATH | refresh PATH | set PATH key=value ... | getv2 PATH [VERSION] | list PATH
+//   azure                Initialize() with its defaults (client secret from VAULT_CLIENT_SECRET). Commands:
+//                        value NAME | secret NAME
 using VaultConnector;
 using VaultConnector.Models;
 
@@ -13,9 +15,13 @@ try
         SecretsConnector.Initialize(VaultType.HashiCorpVault, Enum.Parse<VaultEnvironment>(args[1]), Enum.Parse<VaultAuthMethod>(args[2]),
             Environment.GetEnvironmentVariable("VAULT_USER"), Environment.GetEnvironmentVariable("VAULT_PASS"));
     }
+    else if (args.Length == 1 && args[0] == "azure")
+    {
+        SecretsConnector.Initialize();
+    }
     else
     {
-        Console.Error.WriteLine("usage: VaultConnector.Example hashicorp SynoTec|DigitalOcean UserPass|TLS");
+        Console.Error.WriteLine("usage: VaultConnector.Example hashicorp SynoTec|DigitalOcean UserPass|TLS | azure");
         return 2;
     }
 }
@@ -50,6 +56,13 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "list":
                 SecretsConnector.ListHashiCorpVaultSecretPathsKV(words[1]).ForEach(Console.WriteLine);
+                break;
+            case "value":
+                Console.WriteLine(SecretsConnector.GetSecretValue(words[1]));
+                break;
+            case "secret":
+                var secret = SecretsConnector.GetSecret(words[1]);
+                Console.WriteLine($"name={secret.Name}\nvalue={secret.Value}\nid={secret.Id}");
                 break;
             default:
                 Console.WriteLine($"error: unknown command '{words[0]}'");
