@@ -76,7 +76,7 @@ namespace VaultConnector.Connctions
 
         private static bool AzureKeyVaultNodeCheck(string address)
         {
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             var uri = new Uri(address);
             var hostname = uri.Host;
             PingReply reply = pingSender.SendPingAsync(hostname).GetAwaiter().GetResult();

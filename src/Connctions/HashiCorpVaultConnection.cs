@@ -39,6 +39,7 @@ namespace VaultConnector.Connctions
                 _vaultClient.V1.Auth.PerformImmediateLogin().GetAwaiter().GetResult();
                 // Set VaultClient initialized
                 _hasInitialized = true;
+                _isInEmergencyBackupMode = false;
                 return this;
             }
             catch (Exception vaultEx)
@@ -122,7 +123,7 @@ namespace VaultConnector.Connctions
             try
             {
                 // Handle the vault health check before any other further HashiCorp implementation          
-                var client = new RestClient(addr);
+                using var client = new RestClient(addr);
                 var request = new RestRequest("/v1/sys/health");
                 request.Method = Method.Get;
 
@@ -230,7 +231,11 @@ namespace VaultConnector.Connctions
 
             if (_isInEmergencyBackupMode)
             {
-                return _cache[path];
+                if (_cache.TryGetValue(path, out var cachedValues))
+                {
+                    return cachedValues;
+                }
+                throw new DataException($"Secret path '{path}' not found in backup cache and Vault connection is not available.");
             }
 
             Secret<Dictionary<string, object>> secret = _vaultClient.V1.Secrets.KeyValue.V1.ReadSecretAsync(path, mountPoint).GetAwaiter().GetResult();
